@@ -218,6 +218,7 @@ namespace CMOS_USB_DemoApplication
                 scrollViewer1.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
                 image1.Width = scrollViewer1.Width;
                 image1.Height = scrollViewer1.Height;
+                DisplayRange = 0;
             }
         }
 
@@ -239,6 +240,7 @@ namespace CMOS_USB_DemoApplication
                     image1.Width = 1706;
                     image1.Height = 1300;
                 }
+                DisplayRange = 1;
             }
         }
 
@@ -802,12 +804,12 @@ namespace CMOS_USB_DemoApplication
                             bool TPD_1 = Double.TryParse(tboxTrigSens.Text, out Sens);
                             bool TPD_2 = Double.TryParse(tboxTrigDarkLevel.Text, out Dark);
                             double total = 0;
-                            // A negative or unparsable value falls back to zero. A zero
-                            // sensitivity then makes the divisions below produce infinity or NaN.
+                            // A negative or unparsable value falls back to the form's defaults,
+                            // sensitivity 1 and dark level 0.
                             if ((TPD_1 != true) || (Sens < 0) || (TPD_2 != true) || (Dark < 0))
                             {
                                 tbox1.AppendText("Sensitivity or Dark level of monitoring photodiode is invalid value." + Environment.NewLine);
-                                Sens = 0; Dark = 0;
+                                Sens = 1; Dark = 0;
                             }
                             if (TRIG_SUCCESS)
                             {
@@ -1004,9 +1006,7 @@ namespace CMOS_USB_DemoApplication
                                     // example, 45,000,000 becomes "1.500sec" in the file name.
                                     double not_uint32 = delta / 30000000.0;
                                     string deltatext = not_uint32.ToString("F3") + "sec";
-                                    // The 12-hour "hh" format carries no AM/PM, so a morning
-                                    // capture and an evening capture can get the same name.
-                                    string strFile = strContinuousDirectory + "\\" + datetime.ToString("yyyyMMdd_hhmmss") + "_" + deltatext;
+                                    string strFile = strContinuousDirectory + "\\" + datetime.ToString("yyyyMMdd_HHmmss") + "_" + deltatext;
                                     dataOK = true;
                                     UpdateImageContrast(pixels16, true, 0, 0);
                                     int[] Histogram = new int[65536];
@@ -1553,9 +1553,7 @@ namespace CMOS_USB_DemoApplication
             {
                 Worker.Dispose();
             }
-            // GettingFlat is set here and is reset only by the next Send or by the flat-creation
-            // code.
-            GettingFlat = true;
+            GettingFlat = false;
             AutoDark = false;
             btnStop.IsEnabled = false;
             gboxFileFormat.IsEnabled = true;
@@ -2321,9 +2319,9 @@ namespace CMOS_USB_DemoApplication
         {
             DateTime dtNow = System.DateTime.Now;
             string strDir = CreateDeviceDirectoryName();
-            // The backup folder is named with day, month and year plus the 12-hour time. Two
+            // The backup folder is named with day, month and year plus the 24-hour time. Two
             // backups within the same hour-minute reuse the same folder.
-            string strBackup = strDir + "Backup\\SN" + strSerial + "\\" + dtNow.ToString("ddMMyy") + "_" + dtNow.ToString("hhmm") + "\\";
+            string strBackup = strDir + "Backup\\SN" + strSerial + "\\" + dtNow.ToString("ddMMyy") + "_" + dtNow.ToString("HHmm") + "\\";
             string[] strCopyFile = new string[] {strSerial + "_frame1_forCal.tif", strSerial + "_frame2_forCal.tif", strSerial + "_frame3_forCal.tif", strSerial + "_frame4_forCal.tif", strSerial + "_frame5_forCal.tif", strSerial + "_frame6_forCal.tif",
                                                 strSerial + "_frame7_forCal.tif", strSerial + "_frame8_forCal.tif",strSerial + "_frame9_forCal.tif", strSerial + "_frame10_forCal.tif",
                                                 "SN" +strSerial + ".tif", "SN" +strSerial + ".cal", strSerial + "_Log.txt"};
