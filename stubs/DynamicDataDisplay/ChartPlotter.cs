@@ -94,6 +94,8 @@ namespace Microsoft.Research.DynamicDataDisplay
 
         internal void Render(DrawingContext drawingContext, Rect visible, Size size)
         {
+            // A rectangle without area maps no point onto the plotter.
+            if (!(visible.Width > 0 && visible.Height > 0)) return;
             // Data x grows to the right and data y upwards, so y is flipped onto the screen.
             Point[] points = DataSource.GetPoints().Select(p => new Point(
                 (p.X - visible.X) / visible.Width * size.Width,
