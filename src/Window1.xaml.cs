@@ -524,8 +524,8 @@ namespace CMOS_USB_DemoApplication
                 tbox1.AppendText("Image Capture Start at " + current.ToString("HH:mm:ss.fff") + "." + System.Environment.NewLine);
                 tbox1.ScrollToEnd();
             }));
-            // The auto-dark mode indices set AutoDark before this runs. The flag is cleared again
-            // only after a frame has been parsed.
+            // The auto-dark mode indices set AutoDark before this runs. Every pass of the loop sets
+            // it afresh from the selected mode.
             if (!AutoDark)
             {
                 success = CMOS_USB.FENRAREL_GetXrayImage(DeviceHandle, DataResponseBuffer, out bufferLength, ref XrayImage);
@@ -642,6 +642,7 @@ namespace CMOS_USB_DemoApplication
                 {
                     // Indices 5 to 7 map to the same device modes as 0 to 2, with dark correction
                     // turned on.
+                    AutoDark = false;
                     switch (cboxMode.SelectedIndex)
                     {
                         case 0://ph, normal, capture once
@@ -674,13 +675,13 @@ namespace CMOS_USB_DemoApplication
                     }
                     for (int i = 0; i < 5; i++) result[i] = false;
                     // Parsing writes straight into the struct sent to the device. Average count
-                    // (result[4]) is parsed but is not part of the validity check below.
+                    // (result[4]) must be a whole number of at least 1.
                     result[0] = UInt16.TryParse(tboxIncidentThreshold.Text, out XrayImage.IntegParam.Xray_Incident_Threshold);
                     result[1] = UInt16.TryParse(tboxIntegEndThreshold.Text, out XrayImage.IntegParam.Xray_Integration_End_Threshold);
                     result[2] = Double.TryParse(tboxIntegTime.Text, out XrayImage.IntegParam.Integration_Time);
                     result[3] = Double.TryParse(tboxAcquisitionTime.Text, out AcquisitionTime);
-                    result[4] = UInt16.TryParse(tboxNumberOfAverage.Text, out NumberOfAverage);
-                    for (int j = 0; j < 4; j++)
+                    result[4] = UInt16.TryParse(tboxNumberOfAverage.Text, out NumberOfAverage) && NumberOfAverage > 0;
+                    for (int j = 0; j < 5; j++)
                     {
                         if (result[j] == false) FLG_continue = false;
                     }
@@ -689,6 +690,7 @@ namespace CMOS_USB_DemoApplication
                 if (!FLG_continue)
                 {
                     MessageBox.Show("Please input valid value.", "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    GettingFlat = false;
                     return;
                 }
                 // A given mode is handled either here or in the frame-parsing block below.
@@ -1366,7 +1368,7 @@ namespace CMOS_USB_DemoApplication
                     BMPencoder.Save(stream);
                 }
             }
-            else { if (Mode == "Normal") { Worker.CancelAsync(); } }
+            else { if ((bool)rbtnOneTime.IsChecked && Mode == "Normal") { Worker.CancelAsync(); } }
             if (rbtnBMP.IsChecked == true || Mode != "Save")
             {
                 image1.Source = RotateImage(bSrc, 270);
@@ -2359,12 +2361,14 @@ namespace CMOS_USB_DemoApplication
                     // sensor and 1300 * 2 = 2600 for the large one.
                     int sizeHorizontal = 2000;
                     if (FLG_Size1 == false) sizeHorizontal = 2600;
-                    FileStream fileStream = new FileStream(FILE_NAME, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    BitmapDecoder winTiffDecoder = new TiffBitmapDecoder(fileStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    BitmapSource converteBitmap = winTiffDecoder.Frames[0];
-                    // The loaded frame must match the current sensor format, because both the
-                    // stride and the Flat size assume it.
-                    converteBitmap.CopyPixels(Flat, sizeHorizontal, 0);
+                    using (FileStream fileStream = new FileStream(FILE_NAME, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        BitmapDecoder winTiffDecoder = new TiffBitmapDecoder(fileStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                        BitmapSource converteBitmap = winTiffDecoder.Frames[0];
+                        // The loaded frame must match the current sensor format, because both the
+                        // stride and the Flat size assume it.
+                        converteBitmap.CopyPixels(Flat, sizeHorizontal, 0);
+                    }
                     int fileLength = FILE_NAME.LastIndexOf("\\");
                     int intLength = FILE_NAME.LastIndexOf(".");
                     // Takes the text between "\SN" and the extension. For example,
