@@ -232,13 +232,13 @@ namespace CMOS_USB_DemoApplication
                 {
                     // The displayed image is rotated by 270 degrees, so width and height are the
                     // sensor's vertical and horizontal sizes swapped.
-                    image1.Width = 1506;
-                    image1.Height = 1000;
+                    image1.Width = SIZE_VERTICAL;
+                    image1.Height = SIZE_HORIZONTAL;
                 }
                 else
                 {
-                    image1.Width = 1706;
-                    image1.Height = 1300;
+                    image1.Width = SIZE2_VERTICAL;
+                    image1.Height = SIZE2_HORIZONTAL;
                 }
                 DisplayRange = 1;
             }
@@ -260,7 +260,7 @@ namespace CMOS_USB_DemoApplication
             {
                 // Three is the capacity of DeviceHandle_List, so no more devices are stored once
                 // it is full.
-                if (DEVICE_CONNECTED == 3) break;
+                if (DEVICE_CONNECTED == MAXIMUM_DEVICE_COUNT) break;
                 //CMOS-USB
                 for (int i = 0; i < VID.Length; i++)
                 {
@@ -1017,7 +1017,7 @@ namespace CMOS_USB_DemoApplication
                                         Histogram[pixels16[PixelMax]]++;
                                     }
                                     double max = 0;
-                                    double min = 65535;
+                                    double min = MAX_RANGE;
                                     for (PixelMax = 0; PixelMax < PixelNum; PixelMax++)
                                     {
                                         if (pixels16[PixelMax] > max) { max = pixels16[PixelMax]; }
@@ -2302,7 +2302,7 @@ namespace CMOS_USB_DemoApplication
                     // The average buffer is pre-filled with 65535. The first frame of the series
                     // then overwrites it.
                     for (int i = 0; i < SIZE2_IMAGE; i++)
-                    { Average[i] = 65535; }
+                    { Average[i] = MAX_RANGE; }
                     mblnOneTime = (bool)rbtnOneTime.IsChecked; mblnConCapt = (bool)rbtnContinuousNoSave.IsChecked; mblnConSave = (bool)rbtnContinuousSave.IsChecked;
                     // Continuous capture is forced so that the worker collects NumberOfAverage
                     // frames in one run.
@@ -2530,7 +2530,7 @@ namespace CMOS_USB_DemoApplication
         /// </summary>
         private void updatePixelHistogram(ushort[] pixels14bit)
         {
-            uint PixelNum = 1506000;
+            uint PixelNum = SIZE_IMAGE;
             uint[] Count = new uint[SENSOR_MAX];
             int[] count = new int[SENSOR_MAX];
             if (FLG_Size1 == false) PixelNum = SIZE2_IMAGE;
