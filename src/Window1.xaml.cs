@@ -803,12 +803,12 @@ namespace CMOS_USB_DemoApplication
                             GetTrigData();
                             double Sens = 0;
                             double Dark = 0;
-                            bool TPD_1 = Double.TryParse(tboxTrigSens.Text, out Sens);
-                            bool TPD_2 = Double.TryParse(tboxTrigDarkLevel.Text, out Dark);
+                            bool SensIsValid = Double.TryParse(tboxTrigSens.Text, out Sens);
+                            bool DarkIsValid = Double.TryParse(tboxTrigDarkLevel.Text, out Dark);
                             double total = 0;
                             // A negative or unparsable value falls back to the form's defaults,
                             // sensitivity 1 and dark level 0.
-                            if ((TPD_1 != true) || (Sens < 0) || (TPD_2 != true) || (Dark < 0))
+                            if ((SensIsValid != true) || (Sens < 0) || (DarkIsValid != true) || (Dark < 0))
                             {
                                 tbox1.AppendText("Sensitivity or Dark level of monitoring photodiode is invalid value." + Environment.NewLine);
                                 Sens = 1; Dark = 0;
@@ -884,7 +884,7 @@ namespace CMOS_USB_DemoApplication
                                 }
                                 int[] dataPoint = Enumerable.Range(0, 1024).ToArray<int>();
                                 EnumerableDataSource<int> ds1 = new EnumerableDataSource<int>(dataPoint);
-                                ds1.SetXMapping(_xx => _xx);
+                                ds1.SetXMapping(x => x);
                                 Func<int, double> conv_Freq = i => i;
                                 EnumerableDataSource<int> ds2 = new EnumerableDataSource<int>(Counter);
                                 ds2.SetYMapping(conv_Freq);
@@ -1006,8 +1006,8 @@ namespace CMOS_USB_DemoApplication
 
                                     // The counter at bytes 6..9 is divided by 30,000,000. For
                                     // example, 45,000,000 becomes "1.500sec" in the file name.
-                                    double not_uint32 = delta / 30000000.0;
-                                    string deltatext = not_uint32.ToString("F3") + "sec";
+                                    double deltaSeconds = delta / 30000000.0;
+                                    string deltatext = deltaSeconds.ToString("F3") + "sec";
                                     string strFile = strContinuousDirectory + "\\" + datetime.ToString("yyyyMMdd_HHmmss") + "_" + deltatext;
                                     dataOK = true;
                                     UpdateImageContrast(pixels16, true, 0, 0);
@@ -2359,15 +2359,15 @@ namespace CMOS_USB_DemoApplication
                     FILE_NAME = strSnFile;
                     // This is the stride in bytes, two per pixel: 1000 * 2 = 2000 for the small
                     // sensor and 1300 * 2 = 2600 for the large one.
-                    int sizeHorizontal = 2000;
-                    if (FLG_Size1 == false) sizeHorizontal = 2600;
+                    int stride = 2000;
+                    if (FLG_Size1 == false) stride = 2600;
                     using (FileStream fileStream = new FileStream(FILE_NAME, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         BitmapDecoder winTiffDecoder = new TiffBitmapDecoder(fileStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
                         BitmapSource converteBitmap = winTiffDecoder.Frames[0];
                         // The loaded frame must match the current sensor format, because both the
                         // stride and the Flat size assume it.
-                        converteBitmap.CopyPixels(Flat, sizeHorizontal, 0);
+                        converteBitmap.CopyPixels(Flat, stride, 0);
                     }
                     int fileLength = FILE_NAME.LastIndexOf("\\");
                     int intLength = FILE_NAME.LastIndexOf(".");
@@ -2551,11 +2551,11 @@ namespace CMOS_USB_DemoApplication
                 if (Count[i] > max_count_d) max_count_d = Count[i];
             }
             EnumerableDataSource<int> ds1 = new EnumerableDataSource<int>(count);
-            ds1.SetXMapping(xxx => Convert.ToDouble(xxx));
+            ds1.SetXMapping(x => Convert.ToDouble(x));
 
             // Converting from uint to double
             EnumerableDataSource<uint> ds2 = new EnumerableDataSource<uint>(Count);
-            ds2.SetYMapping(yyy => Convert.ToDouble(yyy));
+            ds2.SetYMapping(y => Convert.ToDouble(y));
 
             CompositeDataSource compositeDataSource = new CompositeDataSource(ds1, ds2);
             window.plotter3.Children.Remove(ImageFrequency);
