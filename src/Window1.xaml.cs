@@ -1000,7 +1000,7 @@ namespace CMOS_USB_DemoApplication
                                 {
                                     DateTime datetime = DateTime.Now;
 
-                                    int PixelMax = 0;
+                                    int PixelIndex = 0;
 
                                     UInt32 delta = BitConverter.ToUInt32(DataResponseBuffer, 6);
 
@@ -1012,24 +1012,24 @@ namespace CMOS_USB_DemoApplication
                                     dataOK = true;
                                     UpdateImageContrast(pixels16, true, 0, 0);
                                     int[] Histogram = new int[65536];
-                                    for (PixelMax = 0; PixelMax < PixelNum; PixelMax++)
+                                    for (PixelIndex = 0; PixelIndex < PixelNum; PixelIndex++)
                                     {
-                                        Histogram[pixels16[PixelMax]]++;
+                                        Histogram[pixels16[PixelIndex]]++;
                                     }
                                     double max = 0;
                                     double min = MAX_RANGE;
-                                    for (PixelMax = 0; PixelMax < PixelNum; PixelMax++)
+                                    for (PixelIndex = 0; PixelIndex < PixelNum; PixelIndex++)
                                     {
-                                        if (pixels16[PixelMax] > max) { max = pixels16[PixelMax]; }
-                                        if (pixels16[PixelMax] < min) { min = pixels16[PixelMax]; }
+                                        if (pixels16[PixelIndex] > max) { max = pixels16[PixelIndex]; }
+                                        if (pixels16[PixelIndex] < min) { min = pixels16[PixelIndex]; }
                                     }
                                     // This is a linear stretch of the full range. For example,
                                     // with min 33000 and max 40000, each step of 1 becomes about
                                     // 9.36. If every pixel is equal, the divisor is zero.
                                     double factor = MAX_RANGE / (max - min);
-                                    for (PixelMax = 0; PixelMax < PixelNum; PixelMax++)
+                                    for (PixelIndex = 0; PixelIndex < PixelNum; PixelIndex++)
                                     {
-                                        pixels16_auto[PixelMax] = (ushort)((pixels16[PixelMax] - min) * factor);
+                                        pixels16_auto[PixelIndex] = (ushort)((pixels16[PixelIndex] - min) * factor);
                                     }
                                     OutputRangeAndDoseCurrent(PixelNum);
                                     int i1;
