@@ -166,9 +166,7 @@ namespace CMOS_USB_DemoApplication
         {
             InitializeComponent();
 
-#pragma warning disable CRR0005 // Check for use of obsolete build elements
             StartFlg     = true;
-#pragma warning restore CRR0005 // Check for use of obsolete build elements
             // Index 2 is "mode = 0x3". The StartFlg check in cboxMode_SelectionChanged lets this
             // startup selection update the radio buttons.
             cboxMode.SelectedIndex = 2;
@@ -850,9 +848,9 @@ namespace CMOS_USB_DemoApplication
                                     }
                                     else { i1++; }
                                 }
-                                EnumerableDataSource<double> xSrc = DataSourceExtensions.AsXDataSource<double>((IEnumerable<double>)DataX);
-                                EnumerableDataSource<double> ySrc = DataSourceExtensions.AsYDataSource<double>((IEnumerable<double>)DataY);
-                                CompositeDataSource plotringData = DataSourceExtensions.Join((IPointDataSource)xSrc, (IPointDataSource)ySrc);
+                                EnumerableDataSource<double> xSrc = DataSourceExtensions.AsXDataSource<double>(DataX);
+                                EnumerableDataSource<double> ySrc = DataSourceExtensions.AsYDataSource<double>(DataY);
+                                CompositeDataSource plotringData = DataSourceExtensions.Join(xSrc, ySrc);
                                 plotter.Visible = new Rect(0, 0, count, 1024);
                                 plotter.Children.Remove(TrigPD_Graph);
                                 plotter.FitToView();
@@ -1410,9 +1408,7 @@ namespace CMOS_USB_DemoApplication
                 // Data is shifted by 12 bytes, so its last 12 bytes do not fit into calData.
                 for (int i = 12; i < calData.Length; i++) calData[i] = Data[i - 12];
 
-                int fileLength = FileName.Length;
-                string FILE_NAME = "";
-                FILE_NAME = FileName + ".CAL";
+                string FILE_NAME = FileName + ".CAL";
 
                 int dataLength = calData.Length;
                 System.IO.FileStream fs = new System.IO.FileStream(FILE_NAME, System.IO.FileMode.Create, System.IO.FileAccess.Write);
@@ -1433,7 +1429,7 @@ namespace CMOS_USB_DemoApplication
                 FLG_ForceTrig = true;
                 btnStop.IsEnabled = false;
                 gboxFileFormat.IsEnabled = true;
-                gboxMode.IsEnabled = true; gboxMode.IsEnabled = true; cboxMode.IsEnabled = true;
+                gboxMode.IsEnabled = true; cboxMode.IsEnabled = true;
                 cboxSensor.IsEnabled = true;
                 if (rbtnBMP.IsChecked == false) { chboxAutoContrast.IsEnabled = true; }
                 btnSendCmdandReceiveData.IsEnabled = true; btnGetFlatImage.IsEnabled = true;
@@ -1848,12 +1844,8 @@ namespace CMOS_USB_DemoApplication
                     sizeHorizontal = SIZE2_HORIZONTAL; SizeVertical = SIZE2_VERTICAL; stride = SIZE2_HORIZONTAL * 2;
                     image1.Height = 400; image1.Width = 524;
                 }
-                TiffBitmapEncoder TIFencoder = new TiffBitmapEncoder();
-                TIFencoder.Compression = TiffCompressOption.None;
-
                 BitmapSource bSrc = BitmapSource.Create(sizeHorizontal, SizeVertical,
                                             96, 96, PixelFormats.Gray16, null, pixels16, stride);
-                TIFencoder.Frames.Add(BitmapFrame.Create(bSrc));
 
                 image1.Source = RotateImage(bSrc, 270);
                 window = Application.Current.Windows.OfType<ContrastWindow>().FirstOrDefault();
@@ -1876,11 +1868,9 @@ namespace CMOS_USB_DemoApplication
 
         private void cboxMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            #pragma warning disable CRR0005 // Check for use of obsolete build elements
             // This gate is set in the constructor, so the startup selection also updates the radio
             // buttons.
             if (StartFlg)
-            #pragma warning restore CRR0005 // Check for use of obsolete build elements
             {
                 // Photodiode reading and sensor information are single requests, so the continuous
                 // options are disabled and one-time capture is forced.
@@ -2355,8 +2345,7 @@ namespace CMOS_USB_DemoApplication
             {
                 try
                 {
-                    string FILE_NAME;
-                    FILE_NAME = strSnFile;
+                    string FILE_NAME = strSnFile;
                     // This is the stride in bytes, two per pixel: 1000 * 2 = 2000 for the small
                     // sensor and 1300 * 2 = 2600 for the large one.
                     int stride = 2000;
