@@ -850,11 +850,11 @@ namespace CMOS_USB_DemoApplication
                                 }
                                 EnumerableDataSource<double> xSrc = DataSourceExtensions.AsXDataSource<double>(DataX);
                                 EnumerableDataSource<double> ySrc = DataSourceExtensions.AsYDataSource<double>(DataY);
-                                CompositeDataSource plotringData = DataSourceExtensions.Join(xSrc, ySrc);
+                                CompositeDataSource plottingData = DataSourceExtensions.Join(xSrc, ySrc);
                                 plotter.Visible = new Rect(0, 0, count, 1024);
                                 plotter.Children.Remove(TrigPD_Graph);
                                 plotter.FitToView();
-                                TrigPD_Graph = plotter.AddLineGraph(plotringData, Colors.Blue, 0.5, "Trig. PD Data");
+                                TrigPD_Graph = plotter.AddLineGraph(plottingData, Colors.Blue, 0.5, "Trig. PD Data");
                                 double Xoffset = 0; double Yoffset = 0;
                                 Xoffset = AcquisitionTime * -0.1f;
                                 Yoffset = max * -0.1f;
@@ -2353,10 +2353,10 @@ namespace CMOS_USB_DemoApplication
                     using (FileStream fileStream = new FileStream(FILE_NAME, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         BitmapDecoder winTiffDecoder = new TiffBitmapDecoder(fileStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                        BitmapSource converteBitmap = winTiffDecoder.Frames[0];
+                        BitmapSource convertedBitmap = winTiffDecoder.Frames[0];
                         // The loaded frame must match the current sensor format, because both the
                         // stride and the Flat size assume it.
-                        converteBitmap.CopyPixels(Flat, stride, 0);
+                        convertedBitmap.CopyPixels(Flat, stride, 0);
                     }
                     int fileLength = FILE_NAME.LastIndexOf("\\");
                     int intLength = FILE_NAME.LastIndexOf(".");
